@@ -105,6 +105,8 @@ namespace DOM2Launcher
             var cache = Cache.Load(Path.Combine(Root, ".dom2cache"));
             var faltam = new List<ManifestFile>();
             FilesTotal = m.Files.Length;
+            // Com total de bytes a tela mostra a contagem de arquivos desta etapa.
+            BytesTotal = m.Files.Sum(f => f.Size);
             foreach (var f in m.Files)
             {
                 ct.ThrowIfCancellationRequested();
@@ -120,8 +122,8 @@ namespace DOM2Launcher
                 FilesDone++;
             }
 
-            Phase = "Baixando arquivos...";
             BytesTotal = faltam.Sum(f => f.Size);
+            Phase = "Baixando arquivos...";
             // Todos começam juntos: o semáforo do Baixador limita as conexões.
             var tarefas = faltam.Select(async f =>
             {
