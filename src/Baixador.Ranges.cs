@@ -298,11 +298,11 @@ namespace DOM2Launcher
                                     idle.CancelAfter(TimeSpan.FromSeconds(30));
                                     int n = await src.ReadAsync(buf, 0, buf.Length, juntar.Token).ConfigureAwait(false);
                                     if (n <= 0) break;
-                                    have += n;
                                     // Stops a server that sends more than the expected size before
-                                    // the excess is written.
-                                    if (have > tamArquivo)
+                                    // the excess is written or counted.
+                                    if (have + n > tamArquivo)
                                         throw new IOException("arquivo maior que o esperado");
+                                    have += n;
                                     await dst.WriteAsync(buf, 0, n, ct).ConfigureAwait(false);
                                     this._progresso(n);
                                 }

@@ -84,13 +84,14 @@ namespace DOM2Launcher
                 foreach (var kv in _map)
                     sb.Append(kv.Key).Append('\t').Append(kv.Value.Item1).Append('\t')
                       .Append(kv.Value.Item2).Append('\t').Append(kv.Value.Item3).Append('\n');
+                var tmp = _path + ".tmp";
+                // The full content goes to the .tmp file first, so a failed write leaves the previous
+                // cache file untouched; UTF-8 is written without a BOM. The lock keeps two saves off
+                // the one .tmp file.
+                File.WriteAllText(tmp, sb.ToString(), new UTF8Encoding(false));
+                if (File.Exists(_path)) File.Delete(_path);
+                File.Move(tmp, _path);
             }
-            var tmp = _path + ".tmp";
-            // The full content goes to the .tmp file first, so a failed write leaves the previous
-            // cache file untouched; UTF-8 is written without a BOM.
-            File.WriteAllText(tmp, sb.ToString(), new UTF8Encoding(false));
-            if (File.Exists(_path)) File.Delete(_path);
-            File.Move(tmp, _path);
         }
     }
 }

@@ -113,6 +113,23 @@ namespace DOM2Launcher
         }
 
         [Fact]
+        public async Task ABodyLongerThanTheObjectIsTakenBackFromTheProgress()
+        {
+            var srv = Servidor.Novo();
+            var dados = Aleatorio(100);
+            var sha = srv.Guarda(dados);
+            srv.Antes = r => r.RequestUri.Host != "cdn.test" ? null
+                : new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(dados.Concat(dados).ToArray()) };
+            var dest = Path.Combine(Servidor.Pasta(), "pequeno.pak");
+            long contado = 0;
+            var b = new Baixador(Origem, Cdn, 4, Bloco, Bloco, d => Interlocked.Add(ref contado, d));
+
+            await b.BaixarAsync(sha, dados.Length, dest, CancellationToken.None);
+            Assert.Equal(dados, File.ReadAllBytes(dest));
+            Assert.Equal(dados.Length, contado);
+        }
+
+        [Fact]
         public async Task ACorruptedObjectFailsAndLeavesNothingAtItsDestination()
         {
             var srv = Servidor.Novo();

@@ -52,6 +52,16 @@ namespace DOM2Launcher
         }
 
         [Fact]
+        public void TheCacheCanBeSavedFromSeveralThreadsAtOnce()
+        {
+            var path = Path.Combine(Servidor.Pasta(), ".dom2cache");
+            var c = Cache.Load(path);
+            c.Version = 7;
+            Parallel.For(0, 50, _ => c.Save());
+            Assert.Equal(7, Cache.Load(path).Version);
+        }
+
+        [Fact]
         public async Task UpdatesTheGameFolderAndASecondRunDownloadsNothing()
         {
             var srv = Servidor.Novo();
