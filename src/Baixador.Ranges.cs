@@ -263,7 +263,7 @@ namespace DOM2Launcher
                 {
                     if (have < tamArquivo)
                     {
-                        var req = new HttpRequestMessage(HttpMethod.Get, Updater.U(url));
+                        var req = new HttpRequestMessage(HttpMethod.Get, Updater.SecureUri(url));
                         // Example: with 1000 bytes on disk the request asks for "bytes=1000-".
                         if (have > 0) req.Headers.Range = new RangeHeaderValue(have, null);
                         Interlocked.Increment(ref PedidosInteiro);
@@ -512,7 +512,7 @@ namespace DOM2Launcher
                 using (var idle = CancellationTokenSource.CreateLinkedTokenSource(ct))
                 {
                     idle.CancelAfter(TimeSpan.FromSeconds(30));
-                    var req = new HttpRequestMessage(HttpMethod.Get, Updater.U(g.Url));
+                    var req = new HttpRequestMessage(HttpMethod.Get, Updater.SecureUri(g.Url));
                     req.Headers.Range = new RangeHeaderValue(ini, fim);
 
                     Interlocked.Increment(ref PedidosBloco);

@@ -24,7 +24,7 @@ namespace DOM2Launcher
         // Um cliente só para o manifesto e todos os objetos.
         public static HttpClient Http = new HttpClient();
 
-        public static Uri U(string url)
+        public static Uri SecureUri(string url)
         {
             var u = new Uri(url);
             Config.RequireSecure(u);
@@ -63,7 +63,7 @@ namespace DOM2Launcher
 
         private static async Task<byte[]> BaixarBytesAsync(string nome, CancellationToken ct)
         {
-            using (var resp = await Http.GetAsync(U(Config.PatchUrl + nome), ct).ConfigureAwait(false))
+            using (var resp = await Http.GetAsync(SecureUri(Config.PatchUrl + nome), ct).ConfigureAwait(false))
             {
                 resp.EnsureSuccessStatusCode();
                 return await resp.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
