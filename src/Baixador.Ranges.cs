@@ -238,7 +238,6 @@ namespace DOM2Launcher
                 File.Delete(lista);
             }
 
-            long tamArquivo = size;
             for (int tentativa = 1; ; tentativa++)
             {
                 // Re-read from disk on every attempt, so a retry resumes from whatever the
@@ -246,7 +245,7 @@ namespace DOM2Launcher
                 var have = File.Exists(part) ? new FileInfo(part).Length : 0L;
                 // A partial longer than the object cannot belong to it, so the download restarts
                 // from zero.
-                if (have > tamArquivo)
+                if (have > size)
                 {
                     File.Delete(part);
                     have = 0;
@@ -254,14 +253,14 @@ namespace DOM2Launcher
 
                 // For an empty object, no request is sent (have < 0 is false); the empty file
                 // alone satisfies the length and hash checks.
-                if (tamArquivo == 0) File.WriteAllBytes(part, new byte[0]);
+                if (size == 0) File.WriteAllBytes(part, new byte[0]);
 
                 // Bytes already on disk are reported at the start of each attempt, and every
                 // failing exit subtracts have, so a retry never counts them twice.
                 this._progresso(have);
                 try
                 {
-                    if (have < tamArquivo)
+                    if (have < size)
                     {
                         var req = new HttpRequestMessage(HttpMethod.Get, Updater.SecureUri(url));
                         // Example: with 1000 bytes on disk the request asks for "bytes=1000-".
@@ -300,7 +299,7 @@ namespace DOM2Launcher
                                     if (n <= 0) break;
                                     // Stops a server that sends more than the expected size before
                                     // the excess is written or counted.
-                                    if (have + n > tamArquivo)
+                                    if (have + n > size)
                                         throw new IOException("arquivo maior que o esperado");
                                     have += n;
                                     await dst.WriteAsync(buf, 0, n, ct).ConfigureAwait(false);
@@ -312,7 +311,7 @@ namespace DOM2Launcher
 
                     // Catches streams that end early. It also covers a partial left complete by an
                     // earlier attempt, which skips the request entirely.
-                    if (new FileInfo(part).Length != tamArquivo)
+                    if (new FileInfo(part).Length != size)
                         throw new IOException("download incompleto");
                     if (Hash.Sha256File(part) != sha)
                     {
